@@ -411,7 +411,7 @@ namespace IphoneComponent
                 mDecryptedFiles.Add(unzipPath);
                 if (!File.Exists(zipPath))
                 {
-                    EnciphermentUtils.DecryptData(mDownloadedPath, zipPath);
+                    EnciphermentUtils.EnciphermentUtils.DecryptData(mDownloadedPath, zipPath);
                 }
             }
             else
@@ -450,7 +450,7 @@ namespace IphoneComponent
                     mDecryptedFiles.Add(execFileNameorg);
                     if (!File.Exists(execFileNameorg))
                     {
-                        EnciphermentUtils.DecryptData(execFileName, execFileNameorg);
+                        EnciphermentUtils.EnciphermentUtils.DecryptData(execFileName, execFileNameorg);
                     }
                 }
                 if (!File.Exists(execFileNameorg))
