@@ -386,6 +386,7 @@ namespace IphoneComponent
             catch (Exception e)
             {
                 Logger.Logger.GetLogger(this).Error("下载苹果组件出错", e);
+                OnDownloadIphoneComponentFinished(DownloadIphoneDriverResult.FAILED);
             }
             Logger.Logger.GetLogger(this).Info("end downloadIphoneComponent");
         }
