@@ -10,6 +10,12 @@ using Xunit;
 public class DownloadTests
 {
     private readonly IphoneDriverManager mManager = IphoneDriverManager.GetInstance();
+    private readonly Service mService;
+
+    public DownloadTests(Service service)
+    {
+        mService = service;
+    }
 
     [Fact]
     public void StartDownloadsThePackageOnceWithProgress()
@@ -51,6 +57,25 @@ public class DownloadTests
         downloader.Stop();
         Assert.Equal("failed", result);
         Assert.False(File.Exists(path));
+    }
+
+    [Fact]
+    public void StartReportsFailedWhenTheServiceIsDown()
+    {
+        mService.Stop();
+        try
+        {
+            using (Events events = new Events())
+            {
+                mManager.Start();
+                Assert.True(events.WaitFor("Finished"));
+                Assert.Equal(new[] { "Start", "Finished FAILED" }, events.Seen);
+            }
+        }
+        finally
+        {
+            mService.Start();
+        }
     }
 
     [Fact]

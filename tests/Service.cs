@@ -13,24 +13,38 @@ using Xunit;
 /// </summary>
 public class Service : IDisposable
 {
-    private readonly Process mProcess;
+    private Process mProcess;
 
     public Service()
     {
-        string port = new Uri(ConfigurationManager.AppSettings["WebServiceUrl"]).Port.ToString();
-        mProcess = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PhoneInfoService.exe"), port) { UseShellExecute = false });
         string folder = Path.Combine(Path.GetTempPath(), "IphoneComponent.Tests");
         Tools.CommonHelper.DeleteWhaterverOnExist(folder);
         Directory.SetCurrentDirectory(Directory.CreateDirectory(folder).FullName);
+        Start();
+    }
+
+    /// <summary>
+    /// Starts the stand-in and waits until it answers.
+    /// </summary>
+    public void Start()
+    {
+        string port = new Uri(ConfigurationManager.AppSettings["WebServiceUrl"]).Port.ToString();
+        mProcess = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PhoneInfoService.exe"), port) { UseShellExecute = false });
         for (int i = 0; i < 100 && WebDataProvider.GetInstance().getPhoneInfo("", "iPhone") == PhoneInfo.EXCEPTION_PHONEINFO; i++)
         {
             Thread.Sleep(100);
         }
     }
 
-    public void Dispose()
+    public void Stop()
     {
         mProcess.Kill();
+        mProcess.WaitForExit();
+    }
+
+    public void Dispose()
+    {
+        Stop();
     }
 }
 
