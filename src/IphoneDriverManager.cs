@@ -317,6 +317,7 @@ namespace IphoneComponent
                     {
                         //新苹果驱动close之后马上重启导致无法正常提供服务，所以close驱动前需要先stop服务
                         backupManagerService.Stop();
+                        backupManagerService.WaitForStatus(ServiceControllerStatus.Stopped);
                     }
                 }
             }
@@ -385,6 +386,7 @@ namespace IphoneComponent
             }
             catch (Exception e)
             {
+                this.isWorking = false;
                 Logger.Logger.GetLogger(this).Error("下载苹果组件出错", e);
                 OnDownloadIphoneComponentFinished(DownloadIphoneDriverResult.FAILED);
             }
@@ -458,7 +460,7 @@ namespace IphoneComponent
                 {
                     return;
                 }
-                excuteCommand(unzipPath);
+                excuteCommand(exePath);
             }
         }
 
@@ -535,12 +537,14 @@ namespace IphoneComponent
                 psi.Arguments = "/passive";
             }
 
-            Process pro = Process.Start(psi);
-            // 等待Exe，结束
-            while (!pro.HasExited)
+            using (Process pro = Process.Start(psi))
             {
-                Thread.Sleep(500);
-            }            
+                // 等待Exe，结束
+                while (!pro.HasExited)
+                {
+                    Thread.Sleep(500);
+                }
+            }
 
         }
         /// <summary>
@@ -608,7 +612,14 @@ namespace IphoneComponent
             OnBeginInstallingIphoneDriver();
             isWorking = false;
 
-            installAction();
+            try
+            {
+                installAction();
+            }
+            catch (Exception ex)
+            {
+                Logger.Logger.GetLogger(this).Error("解压和执行苹果驱动出错", ex);
+            }
 
             // 安装之后判断是否安装成功
             if (DetectIphoneComponent.GetInstance().CheckIphoneComponentSupport() == DetectIphoneComponent.INSTALL_PLUGS.NONE && DetectIphoneComponent.GetInstance().CheckIphoneComponentVersion() == DetectIphoneComponent.IPHONE_SUPPORT_VERSION.INSTALL_NONE)

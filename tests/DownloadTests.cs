@@ -70,6 +70,9 @@ public class DownloadTests
                 mManager.Start();
                 Assert.True(events.WaitFor("Finished"));
                 Assert.Equal(new[] { "Start", "Finished FAILED" }, events.Seen);
+                // a failed start may be tried again
+                mManager.Start();
+                Assert.Equal(new[] { "Start", "Finished FAILED", "Start", "Finished FAILED" }, events.Seen);
             }
         }
         finally

@@ -1,5 +1,6 @@
 // Stand-in for the vendor's phone-info web service, which can't be had here. Usage: PhoneInfoService.exe PORT
-// At start it zips the stand-in installers that lie beside it into the iPhone driver package; then, on
+// At start it zips the stand-in installers that lie beside it into the iPhone driver package, in a subfolder for
+// each OS version (Win7, Win10 and this machine's platform name, e.g. Unix); then, on
 // http://127.0.0.1:PORT/, "phoneinfo?model=iPhone" answers that package's driver info as XML (any other
 // model: no driver info, i.e. not supported) and "Resource/iPhoneDriver.zip" serves the package.
 using System;
@@ -23,9 +24,12 @@ class Program
         {
             using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
             {
-                foreach (string name in new[] { "AppleApplicationSupport.exe", MobileDeviceInstaller })
+                foreach (string os in new[] { "Win7", "Win10", Environment.OSVersion.Platform.ToString() })
                 {
-                    archive.CreateEntryFromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), name);
+                    foreach (string name in new[] { "AppleApplicationSupport.exe", MobileDeviceInstaller })
+                    {
+                        archive.CreateEntryFromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), os + "/" + name);
+                    }
                 }
             }
             package = zip.ToArray();
