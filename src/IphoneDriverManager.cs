@@ -311,13 +311,13 @@ namespace IphoneComponent
         {
             try
             {                
-                using (ServiceController backupManagerService = new ServiceController("Apple Mobile Device"))
+                using (ServiceController appleMobileDeviceService = new ServiceController("Apple Mobile Device"))
                 {                    
-                    if (backupManagerService.Status == ServiceControllerStatus.Running)
+                    if (appleMobileDeviceService.Status == ServiceControllerStatus.Running)
                     {
                         //新苹果驱动close之后马上重启导致无法正常提供服务，所以close驱动前需要先stop服务
-                        backupManagerService.Stop();
-                        backupManagerService.WaitForStatus(ServiceControllerStatus.Stopped);
+                        appleMobileDeviceService.Stop();
+                        appleMobileDeviceService.WaitForStatus(ServiceControllerStatus.Stopped);
                     }
                 }
             }
