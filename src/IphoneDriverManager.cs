@@ -189,7 +189,7 @@ namespace IphoneComponent
                     resourceRelativePath = resourceRelativePath.TrimStart(new char[] { '/' });
                     this.mDownloadedPath = Path.Combine(ResourceHelper.getResourcePath(), resourceRelativePath);
                     Logger.Logger.GetLogger(this).Info("resourceRelativePath = " + resourceRelativePath + " mDownloadedPath = " + mDownloadedPath);
-                    if (ResourceHelper.validateLocalResource(Directory.GetCurrentDirectory(), resourceRelativePath, this.mPhoneInfo.driverInfo.DRIVER_MD5_VALUE.ToString()))
+                    if (ResourceHelper.validateLocalResource(Directory.GetCurrentDirectory(), resourceRelativePath, this.mPhoneInfo.driverInfo.DRIVER_MD5_VALUE))
                     {
                         return true;
                     }
