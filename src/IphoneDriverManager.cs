@@ -581,10 +581,10 @@ namespace IphoneComponent
         {
             string childPath = string.Empty;
             DirectoryInfo dict = new DirectoryInfo(unzipPath + "/");
-            DirectoryInfo[] directoies = dict.GetDirectories();
-            if (directoies != null && directoies.Length > 0)
+            DirectoryInfo[] directories = dict.GetDirectories();
+            if (directories != null && directories.Length > 0)
             {
-                foreach (DirectoryInfo d in directoies)
+                foreach (DirectoryInfo d in directories)
                 {
                     if (d.Name.Contains(osInfo))
                     {
